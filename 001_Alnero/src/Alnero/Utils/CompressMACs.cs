@@ -174,13 +174,13 @@ namespace Alnero.Utils
             // Only these four model names are accepted; any other stops before the output file is
             // created.
             if (modelName == "C36SX-CE6")
-                licence.Model = ModelEnum.Synapse_C36SX_CE6;
+                licence.Model = ModelEnum.C36SX;
             else if (modelName == "L66-CE6")
-                licence.Model = ModelEnum.Synapse_L66_CE6;
+                licence.Model = ModelEnum.L66;
             else if (modelName == "LX-CE6")
-                licence.Model = ModelEnum.Synapse_LX_CE6;
+                licence.Model = ModelEnum.LX;
             else if (modelName == "VPC-CE6")
-                licence.Model = ModelEnum.teraScale_VPC;
+                licence.Model = ModelEnum.VPC;
             else
                 throw new Exception("Unknown platform - " + modelName);
             using (FileStream streamOut = new FileStream(fNameWriter, FileMode.Create))
@@ -256,7 +256,7 @@ namespace Alnero.Utils
             string path = System.Reflection.Assembly.GetExecutingAssembly().Location;
             // Key files are read from the folder of the running assembly, so they must sit next to
             // the executable.
-            path = path.Substring(0, path.LastIndexOf('\\')) + "\\"; 
+            path = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar)) + Path.DirectorySeparatorChar;
             return new FileStream(path + name, FileMode.Open, FileAccess.Read);
         }
 

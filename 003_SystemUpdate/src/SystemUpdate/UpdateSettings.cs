@@ -238,7 +238,7 @@ namespace SystemUpdate
 
             try
             {
-                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(REGISTRY_SETTINGS_KEY, true))
+                using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(REGISTRY_SETTINGS_KEY))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(UpdateSettings));
                     TextWriter writer = new StringWriter();

@@ -252,6 +252,26 @@ namespace Alnero.Tests
         new object[] { settings.UseProxy, settings.ProxyAddress, settings.ProxyAuthenticationIsRequried, settings.ProxyUser, settings.ProxyPassword });
     }
 
+    [Fact]
+    public void MainFormUpdatesFromSavedUsbSettings()
+    {
+      new UpdateSettings { DownloadFromUSB = true, SourceFile = MakeUpdateFile("VIA", "1.3.0", "form image") }.SaveSettings();
+      string completed = Completed.Substring("Finish: ".Length);
+
+      using (var form = new MainForm())
+      {
+        form.Show();
+        form.Controls.OfType<Button>().Single(button => button.Text == "Update").PerformClick();
+        for (int i = 0; i < 100 && !form.Controls.OfType<Label>().Any(label => label.Text == completed); i++)
+        {
+          Application.DoEvents();
+          Thread.Sleep(100);
+        }
+        Assert.Contains(form.Controls.OfType<Label>(), label => label.Text == completed);
+      }
+      Assert.Equal("form image", File.ReadAllText(Disk + "nk.bin"));
+    }
+
     private static void AnswerProxyDialog(Action<UseProxyForm> answer)
     {
       var timer = new System.Windows.Forms.Timer { Interval = 100 };

@@ -28,7 +28,6 @@ namespace FTP.Client
         public void SetTransferMode(Common.ETransferMode transferMode)
         {
             dataType = transferMode == Common.ETransferMode.ASCII ? FtpDataType.ASCII : FtpDataType.Binary;
-            client.Config.DownloadDataType = dataType;
         }
 
         public ulong? GetFileTransferSize(string fileName)

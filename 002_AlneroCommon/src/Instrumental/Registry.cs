@@ -43,7 +43,21 @@ namespace Alnero.Common.Instrumental
             m_registryKey = localMachineKey;
           }
 
-          m_registryKey = m_registryKey.CreateSubKey(subKey);
+          // The level above is closed once the next one is open, and a level that cannot be created
+          // leaves no key at all rather than the one above it.
+          RegistryKey parentKey = m_registryKey;
+          m_registryKey = null;
+          try
+          {
+            m_registryKey = parentKey.CreateSubKey(subKey);
+          }
+          finally
+          {
+            if (parentKey != localMachineKey)
+            {
+              parentKey.Close();
+            }
+          }
 
           if (m_registryKey == null)
           {

@@ -14,14 +14,16 @@ namespace Alnero.Common
     public static string ToString(string[] strs)
     {
       string strResult = "";
+      bool bFirst = true;
       foreach (string str in strs)
       {
-        // Empty items at the start add no separator: {"", "a"} gives "a", not ";a".
-        if (!string.IsNullOrEmpty(strResult))
+        // Every item after the first is preceded by a separator, empty ones too: {"", "a"} gives ";a".
+        if (!bFirst)
         {
           strResult += Separator;
         };
 
+        bFirst = false;
         strResult += str;
       }
 

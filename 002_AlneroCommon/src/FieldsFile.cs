@@ -31,8 +31,13 @@ namespace Alnero.Common
     public static string ReadField(Stream reader)
     {
       byte[] valueBody = new byte[cFieldSize];
-      // A short read leaves zeros, which read as the end of the field.
-      reader.Read(valueBody, 0, valueBody.Length);
+      // Reads until the field is full or the stream ends; a short field leaves zeros, which read as its end.
+      int offset = 0, read = 1;
+      while (offset < valueBody.Length && read > 0)
+      {
+        read = reader.Read(valueBody, offset, valueBody.Length - offset);
+        offset += read;
+      }
       // Text stops at the first zero byte; a full 256-byte field has none and is read whole.
       int findZero = Array.IndexOf(valueBody, (byte)0);
       if (findZero < 0)

@@ -124,7 +124,7 @@ namespace SystemUpdate
 
 
                             // чтение платформы и версии 
-                            stream.Read(Platform, 0, Platform.Length);
+                            ReadHeader(Platform);
                             foreach (char c in System.Text.Encoding.ASCII.GetString(Platform, 0, Platform.Length))
                             {
                                 if (!char.IsControl(c))
@@ -144,7 +144,7 @@ namespace SystemUpdate
                                 return;
                             }
 
-                            stream.Read(Version, 0, Version.Length);
+                            ReadHeader(Version);
                             foreach (char c in System.Text.Encoding.ASCII.GetString(Version, 0, Version.Length))
                             {
                                 if (!char.IsControl(c))
@@ -235,6 +235,17 @@ namespace SystemUpdate
             catch (Exception ex)
             {
                 RaiseOnProgressChangedEvent(new ProgressEventArgs(StepNum.Finish, 0, "Process aborted\n" + ex.Message));
+            }
+        }
+
+        // The platform and version may come over the network in several pieces.
+        private void ReadHeader(byte[] header)
+        {
+            int offset = 0, read = 1;
+            while (offset < header.Length && read > 0)
+            {
+                read = stream.Read(header, offset, header.Length - offset);
+                offset += read;
             }
         }
 

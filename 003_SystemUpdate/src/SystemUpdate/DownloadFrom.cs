@@ -236,6 +236,14 @@ namespace SystemUpdate
             {
                 RaiseOnProgressChangedEvent(new ProgressEventArgs(StepNum.Finish, 0, "Process aborted\n" + ex.Message));
             }
+            finally
+            {
+                // Closes the HTTP response, the FTP transfer or the USB file, whatever the outcome.
+                if (stream != null)
+                {
+                    stream.Close();
+                }
+            }
         }
 
         // The platform and version may come over the network in several pieces.

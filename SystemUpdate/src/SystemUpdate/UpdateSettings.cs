@@ -169,7 +169,6 @@ namespace SystemUpdate
                     proxyAddress = value;
                     NotifyPropertyChanged("ProxyAddress");
                 }
-                proxyAddress = value;
             }
             get { return proxyAddress; }
         }

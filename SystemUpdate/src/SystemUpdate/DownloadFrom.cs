@@ -167,7 +167,7 @@ namespace SystemUpdate
                                 return;
                             }
 
-                            RaiseOnProgressChangedEvent(new ProgressEventArgs(StepNum.Step3, 0, (0).ToString()));
+                            RaiseOnProgressChangedEvent(new ProgressEventArgs(StepNum.Step3, 0, "0"));
 
                             if (lenght < 0)
                             {

@@ -152,8 +152,7 @@ namespace Tools
 						bw.Write(version[i]);
 					else
 					{
-						char x = '\0';
-						bw.Write(x);
+						bw.Write('\0');
 					}
 				}
 
@@ -205,8 +204,7 @@ namespace Tools
 				int rounding = (int)(1024*1024 - fs.Length % (1024*1024));
 				for(int count =0; count<rounding ;count ++)
 				{
-					char pad = '\0';
-					bw.Write(pad);
+					bw.Write('\0');
 				}
 			
 				SingMACS( fileName, fs );

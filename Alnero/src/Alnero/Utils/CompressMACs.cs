@@ -238,10 +238,9 @@ namespace Alnero.Utils
                 int free = (1048576 - (int) (streamOut.Length % 1048576L));
                 for (int i = 0; i < free; i++)
                 {
-                    char zero = (char) 0;
                     // With the default UTF-8 encoding a zero char is written as a single zero
                     // byte, so free chars add free bytes.
-                    writer.Write(zero);
+                    writer.Write('\0');
                 }
                 // Signing must follow padding, since the signature covers every byte of the stream
                 // including the zeros.
